@@ -1,11 +1,11 @@
 // Stand-in for the product's Windows service and its controller plug-in (DTunePlugins): the
-// service's state (input lock, touch screen, display mode shared between accounts) is kept in
-// memory, and requests come in their marshaled form, as they would over the service's channel.
+// service's state (input lock, touch screen) is kept in memory, the display mode shared between
+// accounts goes to the machine's registry, and requests come in their marshaled form, as they
+// would over the service's channel.
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Text;
 using DTuneInterface;
 
@@ -40,9 +40,6 @@ namespace DTunePlugins
 
         public static bool TouchScreenEnabled { get; private set; }
 
-        /// <summary>The display mode that every account was given.</summary>
-        public static uint SharedDisplayMode { get; private set; }
-
         /// <summary>
         /// Handles one request and writes its answer into result (1 done, 0 not done). A UAC_Track
         /// request waits for the next notification and answers with its code. False when the
@@ -67,7 +64,9 @@ namespace DTunePlugins
                     result = Start(ReadPath(request)) ? 1U : 0U;
                     break;
                 case SyncDisplayMode:
-                    SharedDisplayMode = arg;
+                    // Every account of the machine reads the mode from the product's machine key.
+                    pdiWin32.Reg.SetUInt32Value(pdiWin32.Reg.GetDTuneKeyName(pdiWin32.Reg.REG_KEY.MACHINE, Products.RALRALOR.ToString()),
+                                                "SyncDisplayMode", arg);
                     result = 1;
                     break;
                 case TouchScreen_OnOff:

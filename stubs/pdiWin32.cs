@@ -47,6 +47,14 @@ namespace pdiWin32
             Registry.SetValue(keyName, valueName, value ? 1 : 0, RegistryValueKind.DWord);
         }
 
+        /// <summary>
+        /// Writes a DWORD; it reads back as the int of the same bits.
+        /// </summary>
+        public static void SetUInt32Value(string keyName, string valueName, uint value)
+        {
+            Registry.SetValue(keyName, valueName, unchecked((int)value), RegistryValueKind.DWord);
+        }
+
         public static bool Is64BitOS
         {
             get { return Environment.Is64BitOperatingSystem; }
