@@ -43,7 +43,7 @@ namespace product.scalar
             _config = config;
             _scalar = new Scalar(config, dispInfo.DispID);   
             _info = new ScalarInfo(_scalar);
-            _iDispMgr = _config.GetPlugin(PluginNames.Display.ToString()) as IDisplayManager;
+            this._iDispMgr = _config.GetPlugin(PluginNames.Display.ToString()) as IDisplayManager;
             _dispInfo = dispInfo;
             //scalar mgr here
             _scalarModeManager = new ScalarModeManager(this, unchecked((int)dispInfo.DispID), (_info.Platform == ScalarPlatform.Nisene));
@@ -245,7 +245,7 @@ namespace product.scalar
                 {
                     //Before swicthing input / volume, need to backup current mute changes if there any
                     _scalar.DeAttachToVolumeDataService(_config);
-                    var cmd = _config.GetCommand(PluginNames.Volume.ToString(), "OnSuperionInputSwitched");
+                    var cmd = _config.GetCommand(PluginNames.DMM.ToString(), "OnSuperionInputSwitched");
                     if (cmd != null)
                     {
                         cmd.Execute(mode);
@@ -325,7 +325,7 @@ namespace product.scalar
                     //Before swicthing input / volume, need to backup current mute changes if there any
                     //Resume one way sync with audiocontrol volume change to superion input change
                     _scalar.AttachToVolumeDataService(_config);
-                    var cmd = _config.GetCommand(PluginNames.Volume.ToString(), "OnSuperionInputSwitched");
+                    var cmd = _config.GetCommand(PluginNames.DMM.ToString(), "OnSuperionInputSwitched");
                     if (cmd != null)
                     {
                         cmd.Execute(mode);
@@ -356,7 +356,7 @@ namespace product.scalar
                 //write ralralor settings to scalar upon switch out of game mode (and must be a blaster)
                 if (RALRALOR_SYSINFO.IsBlasterSystem(_dispInfo, _config))
                 {
-                    var cmd = _config.GetCommand(PluginNames.Volume.ToString(), "SyncRALRALORSettings");
+                    var cmd = _config.GetCommand(PluginNames.DMM.ToString(), "SyncRALRALORSettings");
                     if (cmd != null)
                     {
                         cmd.ExecuteAsync(null);
