@@ -33,8 +33,9 @@ namespace GdiPlugin
     }
 
     /// <summary>
-    /// The desktop's displays and the one the application controls (the primary until
-    /// SetControlDisplay). Commands "SetPrimary", "DisplayChanged" and "QueryDisplayAttribute".
+    /// The desktop's displays and the one the application controls (the first primary until
+    /// SetControlDisplay; moving the primary does not move it). Commands "SetPrimary",
+    /// "DisplayChanged" and "QueryDisplayAttribute".
     /// </summary>
     public class GDI : PlugInBase, IDisplayManager
     {
@@ -63,6 +64,7 @@ namespace GdiPlugin
                 IsAttachedToDektop = true,
                 Resolution = new DisplayResolution { width = 1920, height = 1080 },
             });
+            m_controlId = 1;
             m_Commands.Add("SetPrimary", new pdiCommand(SetPrimary));
             m_Commands.Add("DisplayChanged", new pdiCommand(param =>
             {

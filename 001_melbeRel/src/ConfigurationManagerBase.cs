@@ -44,12 +44,10 @@ namespace melbeRel
         }
 
         /// <summary>
-        /// Loads the strings and publishes the app-level data under PluginNames.pdiApp.
+        /// Publishes the app-level data under PluginNames.pdiApp.
         /// </summary>
         public void Initialize()
         {
-            LoadStrings(GetAppSettings(LanguageSetting, null) as string);
-
             m_AlwaysOnTop = new pdiBoolBase(Convert.ToBoolean(GetAppSettings("AlwaysOnTop", false)));
             m_AlwaysOnTop.PropertyChanged += AlwaysOnTopChanged;
             m_Transparency = new pdiDoubleBase(Convert.ToDouble(GetAppSettings("Transparency", 0.0)));
