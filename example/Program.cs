@@ -1,6 +1,8 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using System.Windows.Threading;
 using DTuneInterface;
 using product;
 
@@ -13,6 +15,7 @@ namespace example
     class ExampleApp : IPdiApp
     {
         private readonly string[] _args;
+        private Form _mainWindow;
 
         public ExampleApp(string[] args)
         {
@@ -33,7 +36,12 @@ namespace example
         {
             if (info == AppInfo.MainWindowHandle)
             {
-                return Process.GetCurrentProcess().MainWindowHandle;
+                // The host's main window, never shown: it receives the messages of other processes.
+                if (_mainWindow == null)
+                {
+                    _mainWindow = new Form();
+                }
+                return _mainWindow.Handle;
             }
             string mfg = _args.FirstOrDefault(a => a.StartsWith("/mfg:"));
             return mfg == null ? "0" : mfg.Substring("/mfg:".Length);
@@ -42,11 +50,26 @@ namespace example
 
     static class Program
     {
+        /// <summary>
+        /// The main thread is the UI thread: it runs the message loop until Enter is pressed.
+        /// </summary>
+        [STAThread]
         static void Main(string[] args)
         {
+            Dispatcher ui = Dispatcher.CurrentDispatcher;
+            Execute.UIThread = ui;
             IConfigurationManager config = pdiProduct.Build(new ExampleApp(args));
             Console.WriteLine("{0} is running. Press Enter to quit.", config.GetLocalString("ProductName"));
-            Console.ReadLine();
+
+            DispatcherFrame frame = new DispatcherFrame();
+            Thread enter = new Thread(() =>
+            {
+                Console.ReadLine();
+                ui.BeginInvoke(DispatcherPriority.Normal, new Action(() => frame.Continue = false));
+            });
+            enter.IsBackground = true;
+            enter.Start();
+            Dispatcher.PushFrame(frame);
             config.Cleanup();
         }
     }

@@ -96,7 +96,8 @@ namespace DTunePlugins
         }
 
         /// <summary>
-        /// Starts "program" args, the program's path in quotes; false when there is no such program.
+        /// Starts "program" args, the program's path in quotes, in this machine's separators; false
+        /// when there is no such program.
         /// </summary>
         private static bool Start(string commandLine)
         {
@@ -105,7 +106,7 @@ namespace DTunePlugins
             if (commandLine.StartsWith("\""))
             {
                 int end = commandLine.IndexOf('"', 1);
-                exe = commandLine.Substring(1, end - 1);
+                exe = commandLine.Substring(1, end - 1).Replace('\\', Path.DirectorySeparatorChar);
                 args = commandLine.Substring(end + 1).Trim();
             }
             if (!File.Exists(exe))

@@ -13,12 +13,28 @@ namespace wmiMonitor
         public WmiMonitorPlugin(IConfigurationManager cfg)
             : base(PluginNames.WMI, cfg)
         {
-            pdiDoubleBase brightness = new pdiDoubleBase(80);
+            pdiDoubleBase brightness = new PanelBrightness(80);
             brightness.Values = new double[] { 0, 10, 20, 30, 40, 50, 60, 70, 80, 90, 100 };
             m_Datas.Add("VCP16", brightness);
             m_Datas.Add("IsWmiBrightnessSupported", new pdiBoolBase(true));
             ConfigManager.Register(PluginName, typeof(IDataCollection), this);
             Status = PluginStatus.On;
+        }
+
+        /// <summary>
+        /// The item is the panel's brightness itself, so a re-read always has it.
+        /// </summary>
+        private class PanelBrightness : pdiDoubleBase
+        {
+            public PanelBrightness(double value)
+                : base(value)
+            {
+            }
+
+            public override bool Update()
+            {
+                return IsValid;
+            }
         }
     }
 }

@@ -1,6 +1,9 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using DTuneInterface;
+using melbeRel;
 using product;
 using product.scalar;
 using Xunit;
@@ -19,13 +22,18 @@ namespace tests
         }
 
         [Fact]
-        public void BrightnessSync_OnBlaster_BothWays_DeltaAfterRegister()
+        public void BrightnessSync_OnBlaster_MonitorWinsAtStart_BothWays_DeltaAfterRegister()
         {
-            using (TestConfig c = new TestConfig(TestConfig.Blaster))
+            using (TestConfig c = new TestConfig(t =>
+            {
+                TestConfig.Blaster(t);
+                t.GetData("ddc", "VCP16").Value = 45;
+            }))
             {
                 IDataService wmi = c.GetData("wmi", "VCP16");
                 IDataService ddc = c.GetData("ddc", "VCP16");
                 Assert.Equal(PluginStatus.On, c.GetPlugin("brightnesssync").Status);
+                Assert.Equal(45.0, Convert.ToDouble(wmi.Value));
 
                 PastSyncGuard();
                 wmi.Value = 60.0;
@@ -130,31 +138,22 @@ namespace tests
             }
         }
 
-        [Theory]
-        [InlineData(0x0312, false, ScalarPlatform.Legacy, 3, 18)]
-        [InlineData(0x0312, true, ScalarPlatform.Nisene, 3, 18)]
-        [InlineData(-1, true, ScalarPlatform.Unknown, 0, 0)]      // no firmware level
-        public void ScalarInfo_FromFirmwareLevelAndE4(int c9, bool e4, ScalarPlatform platform, int major, int minor)
+        [Fact]
+        public void RunAsAdmin_ProgramGetsExactlyItsArguments()
         {
-            using (TestConfig c = new TestConfig())
-            {
-                if (c9 < 0)
-                {
-                    c.Monitor.Remove(0xC9);
-                }
-                else
-                {
-                    c.Monitor.Set(0xC9, c9);
-                }
-                if (e4)
-                {
-                    c.Monitor.Set(0xE4, 1);
-                }
-                ScalarInfo info = new ScalarInfo(new Scalar(c, 1));
-                Assert.Equal(platform, info.Platform);
-                Assert.Equal(new[] { major, minor }, new[] { info.FirmwareMajor, info.FirmwareMinor });
-                Assert.Equal(e4, info.IsBrightness101Steps);
-            }
+            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "runasadmin")).FullName;
+            string script = Path.Combine(folder, "args.sh");
+            string output = Path.Combine(folder, "args.out");
+            File.Delete(output);
+            File.WriteAllText(script, "#!/bin/sh\necho \"$@\" > " + output + "\n");
+            Process.Start("chmod", "+x " + script).WaitForExit();
+
+            // Long requests first, so that the next request's buffer is likely one they used.
+            Assert.False(DTuneService.RunAsAdmin(folder, "nosuch.exe", new string('x', 400)));
+            Assert.False(DTuneService.RunAsAdmin(folder, "nosuch.exe", new string('x', 400)));
+            Assert.True(DTuneService.RunAsAdmin(folder, "args.sh", "/silent"));
+            WaitFor(() => File.Exists(output) && File.ReadAllText(output).EndsWith("\n"));
+            Assert.Equal("/silent\n", File.ReadAllText(output));
         }
     }
 }

@@ -1,10 +1,12 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using DDCPlugIn;
 using DTuneInterface;
 using DTuneInterface.DataService;
 using DTuneInterface.Plugin;
 using DTunePlugins;
+using Microsoft.Win32;
 using MiniOSD;
 using product;
 using product.scalar;
@@ -59,14 +61,30 @@ namespace tests
         }
 
         [Fact]
-        public void ScalerKeys_InputSwitchesToGame_KeysGoToScalerAsE1_InputOnPCModeItemBackToPC()
+        public void ScalerKeys_ModeUnreadableAtStartIsPC_InputToGame_KeysAsE1_InputOnPCModeItemBackToPC()
         {
-            using (TestConfig c = new TestConfig(t => t.Monitor.Set(0xE0, 0x0260)))   // adjusting the PC mode item
+            using (TestConfig c = new TestConfig(t =>
             {
+                t.Monitor.Set(0xE2, 1);     // a Superion
+                t.Monitor.Set(0xE3, 1);
+                t.Monitor.Set(0xE0, 0x0260);    // adjusting the PC mode item
+                t.Monitor.Remove(0x60);
+            }))
+            {
+                Assert.Equal(ScalarMode.PC, c.Osd.ScalarMode);
+                c.Osd.UpdateScalarMode(0);      // still unreadable: about 2 s of retries, then PC
+                Assert.Equal(ScalarMode.PC, c.Osd.ScalarMode);
+                c.GetData("volume", "volume").Value = 21;
+                Assert.Equal(new[] { 21 }, c.Monitor.Writes.Where(w => w.Code == 0x62).Select(w => w.Value));
+
+                c.Monitor.Set(0x60, 0x0F);
                 c.Osd.ParseScanCode(Input, 0);
                 WaitFor(() => PowerButtonValues().All(v => v == "0"));    // the last of the switch's side effects
                 Assert.Equal(ScalarMode.Game, c.Osd.ScalarMode);
                 Assert.Equal(0x11, c.Monitor.Get(0x60));
+                Assert.Equal("lock", DTuneSrvc.InputLock);
+                Assert.False(pdiWin32.Win32.SleepEnabled);
+                Assert.False(DTuneSrvc.TouchScreenEnabled);
 
                 c.Osd.ParseScanCode(Plus, 0);
                 c.Osd.ParseScanCodeSilently(Minus, 0);
@@ -77,6 +95,9 @@ namespace tests
                 WaitFor(() => PowerButtonValues().All(v => v == "1"));    // the last of the switch's side effects
                 Assert.Equal(ScalarMode.PC, c.Osd.ScalarMode);
                 Assert.Equal(0x0F, c.Monitor.Get(0x60));
+                Assert.Equal("unlock", DTuneSrvc.InputLock);
+                Assert.True(pdiWin32.Win32.SleepEnabled);
+                Assert.True(DTuneSrvc.TouchScreenEnabled);
                 Assert.Equal(2, E1Writes(c).Length);
                 WaitUI();
                 Assert.Empty(MiniOSDControler.Shown);
@@ -84,9 +105,9 @@ namespace tests
         }
 
         [Theory]
-        [InlineData(true)]    // two displays before the switch
-        [InlineData(false)]   // the second one attached in game mode
-        public void ScalarModeSwitch_SetsAndRestoresItsSideEffects(bool twoDisplaysFirst)
+        [InlineData(true, 0xE00016u)]     // two displays before the switch; back by the auto switch code
+        [InlineData(false, 0xE0006Eu)]    // the second one attached in game mode; back by a resync
+        public void ScalarModeSwitch_MovesPrimaryAwayAndBack(bool twoDisplaysFirst, uint back)
         {
             using (TestConfig c = new TestConfig(TestConfig.Blaster))
             {
@@ -97,8 +118,6 @@ namespace tests
                 c.Osd.ToggleScalarMode();
                 WaitFor(() => PowerButtonValues().All(v => v == "0"));
                 Assert.Equal(twoDisplaysFirst ? "unlock" : "lock", DTuneSrvc.InputLock);
-                Assert.False(pdiWin32.Win32.SleepEnabled);
-                Assert.False(DTuneSrvc.TouchScreenEnabled);
                 if (!twoDisplaysFirst)
                 {
                     c.Gdi.Attach(Display(2, @"\\.\DISPLAY2", 1280, 1024));
@@ -106,9 +125,29 @@ namespace tests
                 }
                 Assert.Equal(2u, c.Gdi.GetDisplaysInfo().Single(d => d.IsPrimary).DispID);
 
-                c.Osd.UpdateScalarMode(0xE00016);
+                c.Monitor.Set(0x60, 0x0F);
+                c.Osd.UpdateScalarMode(back);
                 Assert.Equal(ScalarMode.PC, c.Osd.ScalarMode);
                 Assert.Equal(1u, c.Gdi.GetDisplaysInfo().Single(d => d.IsPrimary).DispID);
+            }
+        }
+
+        [Fact]
+        public void SessionEnd_InGameMode_SwitchesToPCWithItsSideEffects()
+        {
+            using (TestConfig c = new TestConfig())
+            {
+                c.Osd.ToggleScalarMode();
+                WaitFor(() => PowerButtonValues().All(v => v == "0"));
+                Assert.Equal("lock", DTuneSrvc.InputLock);
+
+                // SystemEvents never raise SessionEnding under Mono: its handler is called as they would.
+                object scalar = typeof(OSDManager).GetField("_scalar", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(c.Osd);
+                typeof(ScalarController).GetMethod("SystemEvents_SessionEnding", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(scalar, new object[] { null, new SessionEndingEventArgs(SessionEndReasons.Logoff) });
+                Assert.Equal(ScalarMode.PC, c.Osd.ScalarMode);
+                Assert.Equal(0x0F, c.Monitor.Get(0x60));
+                Assert.Equal("unlock", DTuneSrvc.InputLock);
                 Assert.True(pdiWin32.Win32.SleepEnabled);
                 Assert.True(DTuneSrvc.TouchScreenEnabled);
                 Assert.All(PowerButtonValues(), v => Assert.Equal("1", v));
@@ -178,7 +217,7 @@ namespace tests
         {
             using (TestConfig c = new TestConfig())
             {
-                WndProc wndProc = new WndProc(c);
+                WndProc wndProc = new WndProc(c, IntPtr.Zero);
                 Assert.False(wndProc.Dispatch(0x8000, (IntPtr)Play, IntPtr.Zero));
                 Assert.True(wndProc.Dispatch(WndProc.WM_DTUNE_SCANCODE, (IntPtr)Play, IntPtr.Zero));
                 WaitUI();
@@ -208,38 +247,13 @@ namespace tests
         }
 
         [Fact]
-        public void ModeReadFailure_GivesUnknown_ToggleAndSyncFallBackToPC()
-        {
-            using (TestConfig c = new TestConfig(t => t.Monitor.Remove(0x60)))
-            {
-                ScalarMode mode = ScalarMode.PC;
-                Assert.False(new Scalar(c, 1).TryGetMode(ref mode));
-                Assert.Equal(ScalarMode.Unknown, mode);
-                Assert.Equal(ScalarMode.Unknown, c.Osd.ScalarMode);
-
-                PowerButton.disable();
-                c.Osd.ToggleScalarMode();
-                WaitFor(() => PowerButtonValues().All(v => v == "1"));    // the last of the switch's side effects
-                Assert.Equal(ScalarMode.PC, c.Osd.ScalarMode);
-
-                c.Monitor.Set(0x60, 0x11);
-                c.Osd.UpdateScalarMode(0xE0006E);
-                Assert.Equal(ScalarMode.Game, c.Osd.ScalarMode);
-
-                c.Monitor.Remove(0x60);
-                c.Osd.UpdateScalarMode(0);          // about 2 s of retries
-                Assert.Equal(ScalarMode.PC, c.Osd.ScalarMode);
-            }
-        }
-
-        [Fact]
         public void MissingDdcPlugin_NoScalarNoOsdManager()
         {
             using (TestConfig c = new TestConfig(ddc: false))
             {
                 Assert.Throws<PluginNotFoundException>(() => new Scalar(c, 1));
                 Assert.Null(c.Osd);
-                Assert.False(new WndProc(c).Dispatch(WndProc.WM_DTUNE_SCANCODE, (IntPtr)Play, IntPtr.Zero));
+                Assert.False(new WndProc(c, IntPtr.Zero).Dispatch(WndProc.WM_DTUNE_SCANCODE, (IntPtr)Play, IntPtr.Zero));
                 Assert.Equal(PluginStatus.Off, c.GetPlugin("brightnesssync").Status);
             }
         }

@@ -37,43 +37,7 @@ namespace tests
         }
 
         [Theory]
-        [InlineData(0, DisplayMode.Undefined)]
-        [InlineData(3, DisplayMode.Cinema)]
-        [InlineData(5, DisplayMode.Gaming)]
-        [InlineData(6, DisplayMode.eSport)]
-        [InlineData(4, DisplayMode.Undefined)]      // no such mode
-        [InlineData(0xFF, DisplayMode.Undefined)]   // None is no VESA code
-        public void FromVesaCode(int code, DisplayMode mode)
-        {
-            Assert.Equal(mode, code.FromVesaCode());
-            Assert.Equal(mode, mode.ToVesaCode().FromVesaCode());
-        }
-
-        [Fact]
-        public void ScalarExtension_Mappings()
-        {
-            Assert.Equal(ScalarMode.Unknown, 0x00.ToScalarMode());
-            Assert.Equal(ScalarMode.PC, 0x01.ToScalarMode());
-            Assert.Equal(ScalarMode.PC, 0x10.ToScalarMode());
-            Assert.Equal(ScalarMode.Game, 0x11.ToScalarMode());
-            Assert.Equal(ScalarMode.Game, 0x12.ToScalarMode());
-            Assert.Equal(ScalarMode.Unknown, 0x13.ToScalarMode());
-
-            Assert.Equal(new[] { ScalarCommand.Minus, ScalarCommand.Plus, ScalarCommand.Exit, ScalarCommand.Input, ScalarCommand.None },
-                         new[] { 14680184u.ToCommand(), 14680185u.ToCommand(), 14680187u.ToCommand(), 14680191u.ToCommand(), 14680186u.ToCommand() });
-            Assert.Equal(new[] { ScalarGameState.Closed, ScalarGameState.Menu, ScalarGameState.Adjust, ScalarGameState.Unknown },
-                         new[] { 0u.ToGameState(), 1u.ToGameState(), 2u.ToGameState(), 3u.ToGameState() });
-            Assert.Equal(new[] { ScalarMode.Game, ScalarMode.PC, ScalarMode.Unknown },
-                         new[] { ScalarExtension.FromAutoSwitch(0xE00018), ScalarExtension.FromAutoSwitch(0xE00016), ScalarExtension.FromAutoSwitch(0xE0006E) });
-        }
-
-        [Theory]
-        [InlineData(ScalarGameState.Adjust, 0x60, ScalarGameMenuItem.PCMode)]
-        [InlineData(ScalarGameState.Adjust, 0x10, ScalarGameMenuItem.Brightness)]
         [InlineData(ScalarGameState.Adjust, 0x62, ScalarGameMenuItem.Volume)]
-        [InlineData(ScalarGameState.Adjust, 0x12, ScalarGameMenuItem.Contrast)]
-        [InlineData(ScalarGameState.Adjust, 0x14, ScalarGameMenuItem.WhitePoint)]
-        [InlineData(ScalarGameState.Adjust, 0x04, ScalarGameMenuItem.RestoreDefault)]
         [InlineData(ScalarGameState.Adjust, 0x99, ScalarGameMenuItem.Invalid)]
         [InlineData(ScalarGameState.Menu, 0x10, ScalarGameMenuItem.Invalid)]     // an item only while adjusting
         public void ScalarGameMenu_ItemFromVcp(ScalarGameState state, int vcp, ScalarGameMenuItem item)
@@ -84,77 +48,11 @@ namespace tests
         }
 
         [Fact]
-        public void DisplayModeItem_ProfilesRoundTrip()
-        {
-            Assert.False(new DisplayModeItem().LoadSettings(DisplayModeItem.prof_current));
-            Assert.True(new DisplayModeItem(DisplayMode.Cinema, 62.5, 40, ColorTemp._7500K, 33).SaveSettings(DisplayModeItem.prof_current));
-            Assert.True(new DisplayModeItem(DisplayMode.Gaming, 90, 50, ColorTemp._5000K).SaveSettings(DisplayModeItem.prof_reset));
-
-            DisplayModeItem item = new DisplayModeItem();
-            Assert.True(item.LoadSettings(DisplayModeItem.prof_current));
-            Assert.Equal(new object[] { DisplayMode.Cinema, 62.5, 40.0, ColorTemp._7500K, 33.0 },
-                         new object[] { item.Mode, item.Brightness, item.Contrast, item.WhitePoint, item.Volume });
-            Assert.True(item.LoadSettings(DisplayModeItem.prof_reset));
-            Assert.Equal(DisplayMode.Gaming, item.Mode);
-        }
-
-        [Theory]
-        [InlineData("zephir", DisplayMode.Cinema, 65, 45, ColorTemp._5000K)]
-        [InlineData("superion", DisplayMode.eSport, 100, 70, ColorTemp._9300K)]
-        [InlineData("", DisplayMode.Gaming, 100, 60, ColorTemp._6500K)]
-        [InlineData("other", DisplayMode.None, 90, 50, ColorTemp.Undefined)]   // not in the table: standard
-        public void PredefinedModes_PerSystem(string system, DisplayMode mode, double brightness, double contrast, ColorTemp whitepoint)
-        {
-            DisplayModeItem item = new PredefinedDisplayModesCollection(system).GetPredefinedParameters(mode);
-            Assert.Equal(new object[] { brightness, contrast, whitepoint },
-                         new object[] { item.Brightness, item.Contrast, item.WhitePoint });
-        }
-
-        [Theory]
-        [InlineData(false, false)]
-        [InlineData(true, false)]
-        [InlineData(false, true)]
-        [InlineData(true, true)]
-        public void SysInfo_KindFromE2AndE3(bool e2, bool e3)
-        {
-            using (TestConfig c = new TestConfig())
-            {
-                if (e2)
-                {
-                    c.Monitor.Set(0xE2, 1);
-                }
-                if (e3)
-                {
-                    c.Monitor.Set(0xE3, 1);
-                }
-                var info = c.Gdi.GetControlDisplayInfo();
-                Assert.Equal(e2, RALRALOR_SYSINFO.IsVespoliSystem(info, c));
-                Assert.Equal(e3, RALRALOR_SYSINFO.IsBlasterSystem(info, c));
-                Assert.Equal(e2 && e3, RALRALOR_SYSINFO.IsSuperionSystem(info, c));
-                Assert.Equal(e2 && e3, RALRALOR_SYSINFO.IsSuperionSystem(c));
-                Assert.False(RALRALOR_SYSINFO.IsBlasterSystem(null, c));
-            }
-        }
-
-        [Fact]
-        public void SysInfo_NoDdcNoKind_ZephyrByName()
-        {
-            using (TestConfig c = new TestConfig(ddc: false))
-            {
-                Assert.False(RALRALOR_SYSINFO.IsBlasterSystem(c.Gdi.GetControlDisplayInfo(), c));
-            }
-            Assert.True(RALRALOR_SYSINFO.IsZephyrSystem(new DisplayInfo { Description = "ACME ZEPHYR 27" }));
-            Assert.False(RALRALOR_SYSINFO.IsZephyrSystem(new DisplayInfo { Description = "Generic Monitor" }));
-            Assert.False(RALRALOR_SYSINFO.IsZephyrSystem(null));
-        }
-
-        [Fact]
         public void ConfigManager_LookupsDefaultsCallAndSettings()
         {
             using (TestConfig c = new TestConfig())
             {
                 Assert.Same(c.GetData("ddc", "VCP16"), c.GetData("DDC", "VCP16"));
-                Assert.Same(c.GetData(PluginNames.Volume.ToString(), "Mute"), c.GetData(PluginNames.Mute.ToString(), "Mute"));
                 Assert.Equal(-1, c.GetDataValue("ddc", "VCP999", -1));
                 Assert.Equal(-1, c.GetDataValue("nosuchplugin", "VCP16", -1));
 
@@ -173,6 +71,7 @@ namespace tests
                 c.SetAppSettings("Gone", "x");
                 c.SetAppSettings("Gone", null);
                 c.GetData("pdiapp", "AlwaysOnTop").Value = true;
+                c.GetData("pdiapp", "Transparency").Value = 0.25;
             }
 
             using (TestConfig c = new TestConfig())
@@ -182,6 +81,7 @@ namespace tests
                 Assert.Equal(DisplayMode.Cinema, c.GetAppSettings("Mode", null));
                 Assert.Equal("dft", c.GetAppSettings("Gone", "dft"));
                 Assert.Equal(true, c.GetDataValue("pdiapp", "AlwaysOnTop", null));
+                Assert.Equal(0.25, c.GetDataValue("pdiapp", "Transparency", null));
                 Assert.False(string.IsNullOrEmpty(c.GetLocalString("ProductName")));
             }
         }

@@ -82,6 +82,8 @@ namespace melbeRel
             IntPtr ptr = Marshal.AllocHGlobal(request.cbSize);
             try
             {
+                // The buffer is cleared first: the path is copied only up to its end.
+                Marshal.Copy(bytes, 0, ptr, bytes.Length);
                 Marshal.StructureToPtr(request, ptr, false);
                 Marshal.Copy(ptr, bytes, 0, bytes.Length);
                 if (!DTuneSrvc.Transact(bytes))

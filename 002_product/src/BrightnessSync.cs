@@ -24,7 +24,7 @@ namespace product
 
         PluginStatus _wmiBrtStatus;
         PluginStatus _ddcBrtStatus;
-        DateTime _lastWmiSyncTime = DateTime.Now;
+        DateTime _lastWmiSyncTime = DateTime.MinValue;
         DateTime _lastDdcSyncTime = DateTime.Now;
 
         IDataService _wmiBrightness = null;

@@ -68,9 +68,9 @@ namespace product
         {
             IConfigurationManager manager = (IConfigurationManager)this;
 
-            _RalralorWndProc = new WndProc(manager);
             // Share Window Handle among all processes
             IntPtr ptrAppHwnd = (IntPtr)m_iApp.QueryAppInfo(AppInfo.MainWindowHandle);
+            _RalralorWndProc = new WndProc(manager, ptrAppHwnd);
             using (SharedMemoryWriter stream = new SharedMemoryWriter())
             {
                 stream.AddIntPtr(ptrAppHwnd);

@@ -224,6 +224,11 @@ namespace product
                     brightness = _config.GetData("DisplayModeManager", "brightness");
                     if (brightness != null)
                     {
+                        // The pdiPercentage comes wrapped, as in ParseScanCodeSilently.
+                        pdiDataWrapper dataWrapper = brightness as pdiDataWrapper;
+                        if (dataWrapper != null)
+                            brightness = dataWrapper.DataService;
+
                         // The low 16 bits pick the direction, for example 14680082 (0xE00012) &
                         // 0xFFFF = 0x12, which is brightness down.
                         uint keyCode = sc.KeyCode & 0xFFFF;

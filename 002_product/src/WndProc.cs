@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Windows.Forms;
 using DTuneInterface;
 
@@ -28,13 +27,13 @@ namespace product
         private MainWindowHook _hook;
 
         /// <summary>
-        /// Hooks the process's main window; with no main window nothing is hooked.
+        /// Hooks the host's main window, whose handle is shared, shown or hidden; with no handle
+        /// nothing is hooked.
         /// </summary>
-        public WndProc(IConfigurationManager config)
+        public WndProc(IConfigurationManager config, IntPtr hwnd)
         {
             _config = config;
 
-            IntPtr hwnd = Process.GetCurrentProcess().MainWindowHandle;
             if (hwnd != IntPtr.Zero)
             {
                 _hook = new MainWindowHook(this);

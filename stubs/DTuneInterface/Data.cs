@@ -100,11 +100,11 @@ namespace DTuneInterface
         }
 
         /// <summary>
-        /// The value is its own source, so there is nothing to re-read.
+        /// An item with no source of its own cannot re-read; one with a source overrides this.
         /// </summary>
         public virtual bool Update()
         {
-            return IsValid;
+            return false;
         }
 
         public void BeginUpdate()

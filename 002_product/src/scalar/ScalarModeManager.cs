@@ -43,12 +43,15 @@ namespace product.scalar
         }
 
         /// <summary>
-        /// Caches the mode the scaler reports; Unknown when the read fails.
+        /// Caches the mode the scaler reports; PC when the read fails.
         /// </summary>
         public void init()
         {
             var mode = ScalarMode.Unknown;
-            _controller.Scalar.TryGetMode(ref mode);
+            if (!_controller.Scalar.TryGetMode(ref mode))
+            {
+                mode = ScalarMode.PC;
+            }
             UpdateCachedMode(mode);
         }
 
@@ -62,7 +65,7 @@ namespace product.scalar
             set
             {
                 _pending = true;
-                Execute.OnBackground(() => Switch(value, _nisene, true));
+                Execute.OnBackground(() => Switch(value, _nisene));
             }
         }
 
@@ -88,20 +91,27 @@ namespace product.scalar
         }
 
         /// <summary>
-        /// Switches to PC at once, on the caller's thread, with ForceSendVCPCommand; ModeChanged is
-        /// raised only when notify is true (not at session end).
+        /// Switches to PC with ForceSendVCPCommand: off the caller's thread when async is true, else
+        /// at once on it (at session end, which does not wait).
         /// </summary>
-        public void ForceSetPCMode(bool notify)
+        public void ForceSetPCMode(bool async)
         {
             _pending = true;
-            Switch(ScalarMode.PC, true, notify);
+            if (async)
+            {
+                Execute.OnBackground(() => Switch(ScalarMode.PC, true));
+            }
+            else
+            {
+                Switch(ScalarMode.PC, true);
+            }
         }
 
         /// <summary>
         /// ModeChanged is raised only when the cached mode was another one, so a switch that the
         /// scaler already reported (UpdateMode) is not handled twice.
         /// </summary>
-        private void Switch(ScalarMode mode, bool force, bool notify)
+        private void Switch(ScalarMode mode, bool force)
         {
             try
             {
@@ -121,7 +131,7 @@ namespace product.scalar
                     _controller.Scalar.SendVCPCommand(ScalarConsts.kVCPx60_InputSource, input);
                 }
 
-                if (UpdateCachedMode(mode) != mode && notify)
+                if (UpdateCachedMode(mode) != mode)
                 {
                     var handler = ModeChanged;
                     if (handler != null)
