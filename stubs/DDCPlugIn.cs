@@ -20,19 +20,15 @@ namespace DDCPlugIn
     }
 
     /// <summary>
-    /// What a VCP read gives: the range and the current value.
+    /// What a VCP read gives: the current value.
     /// </summary>
     public class GetDdcRangeResult
     {
-        public GetDdcRangeResult(int min, int max, int current)
+        public GetDdcRangeResult(int current)
         {
-            Min = min;
-            Max = max;
             Current = current;
         }
 
-        public int Min { get; private set; }
-        public int Max { get; private set; }
         public int Current { get; private set; }
     }
 
@@ -390,7 +386,7 @@ namespace DDCPlugIn
                 return null;
             }
             base.Value = cur;
-            return new GetDdcRangeResult(min, max, cur);
+            return new GetDdcRangeResult(cur);
         }
     }
 }

@@ -1,7 +1,6 @@
-// Stand-in for the maker's display-rotation plug-in (Pivot): it only keeps the display size it was
-// last told of through its command "DisplayChanged".
+// Stand-in for the maker's display-rotation plug-in (Pivot): its command "DisplayChanged" is
+// accepted and does nothing, as there is no display to rotate.
 using DTuneInterface;
-using DTuneInterface.HIL;
 
 namespace Pivot
 {
@@ -10,16 +9,9 @@ namespace Pivot
         public PivotPlugin(IConfigurationManager cfg)
             : base(PluginNames.Pivot, cfg)
         {
-            m_Commands.Add("DisplayChanged", new pdiCommand(param =>
-            {
-                DisplaySize = param as Size;
-                return null;
-            }));
+            m_Commands.Add("DisplayChanged", new pdiCommand(param => null));
             RegisterCommand(this);
             Status = PluginStatus.On;
         }
-
-        /// <summary>The size that "DisplayChanged" last gave, or null.</summary>
-        public Size DisplaySize { get; private set; }
     }
 }

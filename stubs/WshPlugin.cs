@@ -13,8 +13,8 @@ namespace WshPlugin
     /// </summary>
     public class ShortcutInfo
     {
-        /// <summary>The folder of the desktop shortcuts; a test may point it elsewhere.</summary>
-        public static string DesktopFolder { get; set; } =
+        /// <summary>The folder of the desktop shortcuts.</summary>
+        public static string DesktopFolder { get; } =
             Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
 
         public string PathLink { get; private set; }

@@ -49,9 +49,9 @@ namespace melbeRel
         public void Initialize()
         {
             m_AlwaysOnTop = new pdiBoolBase(Convert.ToBoolean(GetAppSettings("AlwaysOnTop", false)));
-            m_AlwaysOnTop.PropertyChanged += AlwaysOnTopChanged;
+            m_AlwaysOnTop.PropertyChanged += AppDataChanged;
             m_Transparency = new pdiDoubleBase(Convert.ToDouble(GetAppSettings("Transparency", 0.0)));
-            m_Transparency.PropertyChanged += TransparencyChanged;
+            m_Transparency.PropertyChanged += AppDataChanged;
 
             AppData appData = new AppData();
             appData.Items.Add("AlwaysOnTop", m_AlwaysOnTop);
@@ -290,25 +290,17 @@ namespace melbeRel
             }
         }
 
-        private void AlwaysOnTopChanged(object sender, PropertyChangedEventArgs e)
+        /// <summary>
+        /// Saves the changed pdiApp setting and hands it to UIManager's command.
+        /// </summary>
+        private void AppDataChanged(object sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName == "Value")
             {
-                bool value = m_AlwaysOnTop.Value;
-                SetAppSettings("AlwaysOnTop", value);
-                object param = value;
-                Call(PluginNames.UIManager.ToString(), "AlwaysOnTop", ref param);
-            }
-        }
-
-        private void TransparencyChanged(object sender, PropertyChangedEventArgs e)
-        {
-            if (e.PropertyName == "Value")
-            {
-                double value = m_Transparency.Value;
-                SetAppSettings("Transparency", value);
-                object param = value;
-                Call(PluginNames.UIManager.ToString(), "SetTransparency", ref param);
+                bool onTop = sender == m_AlwaysOnTop;
+                object param = onTop ? (object)m_AlwaysOnTop.Value : m_Transparency.Value;
+                SetAppSettings(onTop ? "AlwaysOnTop" : "Transparency", param);
+                Call(PluginNames.UIManager.ToString(), onTop ? "AlwaysOnTop" : "SetTransparency", ref param);
             }
         }
 
@@ -340,13 +332,11 @@ namespace melbeRel
         }
 
         /// <summary>
-        /// The value of a key under the scope's hive (the user's for Global, else the machine's);
-        /// null when it is missing.
+        /// The value of a key under the machine's hive; null when it is missing.
         /// </summary>
         public string GetRegStringFromKey(DataScope scope, string key, string name)
         {
-            string hive = scope == DataScope.Global ? Registry.CurrentUser.Name : Registry.LocalMachine.Name;
-            object value = Reg.GetValue(hive + @"\" + key, name, null);
+            object value = Reg.GetValue(Registry.LocalMachine.Name + @"\" + key, name, null);
             return value == null ? null : value.ToString();
         }
 
@@ -397,8 +387,8 @@ namespace melbeRel
         {
             if (m_AlwaysOnTop != null)
             {
-                m_AlwaysOnTop.PropertyChanged -= AlwaysOnTopChanged;
-                m_Transparency.PropertyChanged -= TransparencyChanged;
+                m_AlwaysOnTop.PropertyChanged -= AppDataChanged;
+                m_Transparency.PropertyChanged -= AppDataChanged;
             }
             lock (m_lock)
             {
