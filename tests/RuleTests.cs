@@ -21,7 +21,8 @@ namespace tests
             info.IncludeParam("MFGID", "");
             info.IncludeParam("BUILD", "1 b");
             info.IncludeParam("VER", "3.1.20");
-            Assert.Equal("http://updates.example/check.php?BUILD=1%20b&VER=3.1.20&COUNT=2", info.ToUpdateUrl());
+            info.IncludeParam("NDevDesc", "A&B=C #1");
+            Assert.Equal("http://updates.example/check.php?BUILD=1%20b&NDevDesc=A%26B%3DC%20%231&VER=3.1.20&COUNT=2", info.ToUpdateUrl());
         }
 
         [Fact]

@@ -171,9 +171,8 @@ namespace melbeRel
             m_Commands.Add("reloadall", new pdiCommand(
                                    new Func<object, object>(param =>
                                    {
-                                       // Throws if no main window was ever created, because the
-                                       // presenter is not null-checked here.
-                                       Execute.OnUI(() => m_MainUIPresenter.Reload());
+                                       // Nothing to reload while no main window exists.
+                                       Execute.OnUI(() => { if (m_MainUIPresenter != null) m_MainUIPresenter.Reload(); });
                                        return true;
                                    })));
            
@@ -183,7 +182,7 @@ namespace melbeRel
                                        // The language is stored before the reload so the rebuilt
                                        // pages pick up the new strings.
                                        ConfigManager.SetAppLanguage(param as string);
-                                       Execute.OnUI(() => m_MainUIPresenter.Reload());
+                                       Execute.OnUI(() => { if (m_MainUIPresenter != null) m_MainUIPresenter.Reload(); });
                                        return true;
                                    })));
             m_Commands.Add("LoadPattern", new pdiCommand(
@@ -339,7 +338,7 @@ namespace melbeRel
                 // Both settings are unboxed straight from the stored values, so a value of another
                 // type throws and is logged by the outer catch.
                 nav.window.Topmost = (bool)ConfigManager.GetDataValue(PluginNames.pdiApp.ToString(), "AlwaysOnTop", false);
-                double transparency = (double)ConfigManager.GetDataValue(PluginNames.pdiApp.ToString(), "Transparency", 0);
+                double transparency = (double)ConfigManager.GetDataValue(PluginNames.pdiApp.ToString(), "Transparency", 0.0);
                 SetTransparency(nav, transparency);
 
                 nav.Loaded += OnLoad;
@@ -767,9 +766,9 @@ namespace melbeRel
                         }
                         if (bRet)
                         {
-                            // This is inside the display loop, so once a pattern exists the
-                            // handler is added again for each later display; ClosePatterns removes
-                            // only one subscription.
+                            // This is inside the display loop, so the handler is removed before it
+                            // is added: one subscription, which ClosePatterns removes.
+                            mainUI.WindowMoved -= OnTrackPatternBinding;
                             mainUI.WindowMoved += OnTrackPatternBinding;
                         }
                     }

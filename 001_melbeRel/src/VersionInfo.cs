@@ -37,7 +37,7 @@ namespace melbeRel
                 string value = FindParam(param);
                 if (!string.IsNullOrEmpty(value))
                 {
-                    sb.AppendFormat("{0}={1}&", param, HttpUtility.UrlPathEncode(value));
+                    sb.AppendFormat("{0}={1}&", param, Uri.EscapeDataString(value));
                 }
             }                        
             return sb.ToString().TrimEnd(new char[] { '&' });
