@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using DTuneInterface;
 using melbeRel;
@@ -42,6 +43,19 @@ namespace tests
                 PastSyncGuard();
                 ddc.Value = 30;
                 Assert.Equal(30.0, Convert.ToDouble(wmi.Value));
+
+                // The stand-in's status goes Off and back On as the WMI plug-in's own does.
+                var wmiStatus = typeof(PlugInBase).GetProperty("Status");
+                wmiStatus.SetValue(c.GetPlugin("wmi"), PluginStatus.Off);
+                PastSyncGuard();
+                wmi.Value = 40.0;
+                Assert.Equal(30, c.Monitor.Get(0x10));      // a side Off: no sync
+                wmiStatus.SetValue(c.GetPlugin("wmi"), PluginStatus.On);   // back On: the monitor wins again
+                Assert.Equal(30.0, Convert.ToDouble(wmi.Value));
+                PastSyncGuard();
+                int writes = c.Monitor.Writes.Count(w => w.Code == 0x10);
+                wmi.Value = 50.0;
+                Assert.Equal(writes + 1, c.Monitor.Writes.Count(w => w.Code == 0x10));   // once, not once per restart
 
                 PastSyncGuard();
                 ((BrightnessSync)c.GetPlugin("brightnesssync")).register_brightness_sync_value(50, 70);

@@ -94,10 +94,10 @@ namespace product
             {
                 _allow_sync_WMI_to_DDC = true;
 
-                // Runs on a thread-pool thread after a 5 second wait, then re-reads WMI and pushes
-                // it to DDC. _wmiBrightness is set only by startSync and cleared by stopSync, so
-                // this needs sync to be running at resume.
-                Action delay_update = () => { Thread.Sleep(5000); _wmiBrightness.Update(); syncDDC(); };
+                // Waits 5 seconds on a thread-pool thread, then, on the UI thread and only while
+                // sync runs (startSync sets _wmiBrightness, stopSync clears it), re-reads WMI and
+                // pushes it to DDC.
+                Action delay_update = () => { Thread.Sleep(5000); Execute.OnUI(() => { if (_wmiBrightness != null) { _wmiBrightness.Update(); syncDDC(); } }); };
                 delay_update.BeginInvoke(null, null);
                 return;
             }
@@ -111,6 +111,7 @@ namespace product
             // Unhooks from the brightness data before dropping the plug-in change subscriptions,
             // so no sync can start after disposal.
             stopSync();
+            SystemEvents.PowerModeChanged -= new PowerModeChangedEventHandler(PowerModeChangedEventHandler);
 
             if (_wmiBrt != null)
             {
@@ -200,8 +201,7 @@ namespace product
         void trackDependency()
         {
             // m_Status is checked so startSync runs only on the Off-to-On transition, and handlers
-            // are not attached twice. Going Off does not call stopSync, so the existing
-            // subscriptions stay attached.
+            // are not attached twice. Going Off calls stopSync, so a later On starts afresh.
             if (_wmiBrtStatus == PluginStatus.On && _ddcBrtStatus == PluginStatus.On)
             {
                 if(m_Status != PluginStatus.On)
@@ -213,6 +213,7 @@ namespace product
             else
             {
                 m_Status = PluginStatus.Off;
+                stopSync();
             }
         }
 

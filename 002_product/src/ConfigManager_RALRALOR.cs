@@ -358,7 +358,7 @@ namespace product
 
             info.IncludeParam("ULANG",  cult.ThreeLetterWindowsLanguageName);
             szBuild = GetRegString(DataScope.Machine, "LangID"); // This is Installer Language
-            info.IncludeParam("ILANG",  cult.ThreeLetterWindowsLanguageName);
+            info.IncludeParam("ILANG",  szBuild);
 
             // Manufacturer ID
             info.IncludeParam("MFG", m_iApp.QueryAppInfo(AppInfo.ManufacturerId).ToString());
@@ -467,9 +467,12 @@ namespace product
                 pdiLog.Add(ex);
             }
 
-            // Not guarded: throws if ContextMenuRALRALOR was never created because preferences
-            // failed to initialize.
-            _contextmenu.Dispose();
+            // ContextMenuRALRALOR is never created when preferences failed to initialize.
+            if (_contextmenu != null)
+            {
+                _contextmenu.Dispose();
+            }
+            melbeRel.DTuneService.UACPrompted -= new DTuneNotified(UACPromptHandler);
 
             try
             {
@@ -510,7 +513,7 @@ namespace product
             // Closed, so a second request reuses the open window.
             if (_aboutBox != null)
             {
-                Execute.OnUI(() => _aboutBox.BringIntoView());
+                Execute.OnUI(() => _aboutBox.Activate());
             }
             else
             {

@@ -67,6 +67,7 @@ namespace product
         private object _pcmode_brightness;
 
         private bool _switch_from_remote_conection;
+        private SessionSwitchEventHandler _ssEventHandler;
 
         #endregion
 
@@ -96,6 +97,11 @@ namespace product
                 {
                     _SaveSettingsThread.Dispose();
                 }
+                if (_ModeChangeThread != null)
+                {
+                    _ModeChangeThread.Dispose();
+                }
+                SystemEvents.SessionSwitch -= _ssEventHandler;
             }
             base.Dispose();
         }
@@ -332,6 +338,9 @@ namespace product
                     }
                     else
                     {
+                        _colortemp.PropertyChanged -= displaySettingChanged;
+                        _brightness.PropertyChanged -= displaySettingChanged;
+                        _contrast.PropertyChanged -= displaySettingChanged;
                         Execute.OnBackground(new Action(() =>
                         {
                             try
@@ -732,7 +741,10 @@ namespace product
             // monitor's live values.
             LoadResetValue();
 
-            // Attach Brightness/Contrast PropertyChanged Event
+            // Attach Brightness/Contrast PropertyChanged Event, once however often DDC gets ready
+            _colortemp.PropertyChanged -= displaySettingChanged;
+            _brightness.PropertyChanged -= displaySettingChanged;
+            _contrast.PropertyChanged -= displaySettingChanged;
             _colortemp.PropertyChanged += displaySettingChanged;
             _brightness.PropertyChanged += displaySettingChanged;
             _contrast.PropertyChanged += displaySettingChanged;
@@ -768,6 +780,8 @@ namespace product
                     _switch_from_remote_conection = true;
                 }
             };
+            SystemEvents.SessionSwitch -= _ssEventHandler;
+            _ssEventHandler = ssEventHandler;
             SystemEvents.SessionSwitch += ssEventHandler;
 
         }
@@ -1187,7 +1201,7 @@ namespace product
                                     // If white point is Undefined, this restores original white point value
                                     if (settings.WhitePoint == ColorTemp.Undefined)
                                     {
-                                        _colortemp.Value = _resetValues.WhitePoint;
+                                        _colortemp.Value = GetResetValues().WhitePoint;
                                     }
                                     else
                                     {
@@ -1425,7 +1439,7 @@ namespace product
                     if (modeDataSrc.Update())
                     {
                         value = (int)Convert.ChangeType(modeDataSrc.Value, typeof(int));
-                        UpdateModeDisablePropChangeEvent((DisplayMode)value);
+                        UpdateModeDisablePropChangeEvent(value.FromVesaCode());
                         return true;
                     }
                 }

@@ -621,8 +621,8 @@ namespace product
         }
 
         /// <summary>
-        /// Returns an all-zero indicator for codes not handled here; 14680085 lights Eject, not a
-        /// rewind field.
+        /// Returns an all-zero indicator for codes not handled here; both rewind keys light
+        /// FastRewind.
         /// </summary>
         private OSDIndicators ScanCodeToIndicator(uint scancode)
         {
@@ -653,7 +653,7 @@ namespace product
             }
             else if (scancode == 14680085)
             {
-                ind.Eject = 1;
+                ind.FastRewind = 1;
             }
             else if (scancode == 14680123)
             {
