@@ -45,12 +45,12 @@ namespace tests
                 Assert.Equal(30.0, Convert.ToDouble(wmi.Value));
 
                 // The stand-in's status goes Off and back On as the WMI plug-in's own does.
-                var wmiStatus = typeof(PlugInBase).GetProperty("Status");
-                wmiStatus.SetValue(c.GetPlugin("wmi"), PluginStatus.Off);
+                var statusProperty = typeof(PlugInBase).GetProperty("Status");
+                statusProperty.SetValue(c.GetPlugin("wmi"), PluginStatus.Off);
                 PastSyncGuard();
                 wmi.Value = 40.0;
                 Assert.Equal(30, c.Monitor.Get(0x10));      // a side Off: no sync
-                wmiStatus.SetValue(c.GetPlugin("wmi"), PluginStatus.On);   // back On: the monitor wins again
+                statusProperty.SetValue(c.GetPlugin("wmi"), PluginStatus.On);   // back On: the monitor wins again
                 Assert.Equal(30.0, Convert.ToDouble(wmi.Value));
                 PastSyncGuard();
                 int writes = c.Monitor.Writes.Count(w => w.Code == 0x10);

@@ -8,7 +8,7 @@ using Xunit;
 namespace tests
 {
     /// <summary>
-    /// The mappings, tables and rules that the jobs rest on, and the configuration manager's own.
+    /// The mappings, tables and rules that the product's features rest on, and the configuration manager's own.
     /// </summary>
     public class RuleTests : TestBase
     {

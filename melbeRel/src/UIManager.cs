@@ -343,9 +343,9 @@ namespace melbeRel
 
                 nav.Loaded += OnLoad;
                 nav.window.Closing += MainUIClosing;
-                // MaiUIClosed disposes the presenter and clears it, so a later CreateMainUI builds
+                // MainUIClosed disposes the presenter and clears it, so a later CreateMainUI builds
                 // a new one.
-                nav.Closed += MaiUIClosed;
+                nav.Closed += MainUIClosed;
 
                 // window size/position can not be reset when not windows loaded
                 LoadMainUI(window_content);
@@ -542,7 +542,7 @@ namespace melbeRel
         /// Pattern windows are closed before the presenter is disposed, then the process working
         /// set is trimmed.
         /// </summary>
-        protected void MaiUIClosed(object sender, EventArgs e)
+        protected void MainUIClosed(object sender, EventArgs e)
         {
             // close all refer windows, like patterns/2nd windows
             ClosePatterns();

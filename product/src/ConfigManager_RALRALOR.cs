@@ -230,7 +230,7 @@ namespace product
                 pdiLog.Add("[RALRALOR] failed to create 'OSDManager'. Exception='{0}'", ex.Message);
             }
 
-            // Load Wham Plugin
+            // Load Wsh Plugin
             try
             {
                 WshPlugin.WshPlugin wshPlugin = new WshPlugin.WshPlugin(manager);

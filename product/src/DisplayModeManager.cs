@@ -272,7 +272,7 @@ namespace product
         {
             m_Commands.Add("CheckWhitePointSupported", new pdiCommand(CheckWhitePointSupportedProc));
             m_Commands.Add("Reset", new pdiCommand(ResetProc));
-            Func<object, object> setRalralorSettings = delegate(object __param)
+            Func<object, object> setRalralorSettings = delegate(object param)
             {
                 // The DDC reads block, so the sync runs off the calling thread. The command
                 // returns true at once, without waiting for the result.
@@ -286,11 +286,11 @@ namespace product
 
             // superion-only command.
             // mode change doesn't need get display change message from OS, VPM guarantee to sync base screen before input. 
-            Func<object, object> OnInputChange = delegate(object __param)
+            Func<object, object> OnInputChange = delegate(object param)
             {
                 Execute.OnUI(new Action(() =>
                 {
-                    ScalarMode mode = (ScalarMode)__param;
+                    ScalarMode mode = (ScalarMode)param;
                     // In game mode the settings handlers are detached, so values the scalar
                     // reports for game mode are not saved as the current profile. The PC-mode
                     // branch reattaches them only after its refresh.
@@ -723,11 +723,11 @@ namespace product
                 // point.
                 SyncDisplaySetting(SyncUpdate.BRIGHTNESS | SyncUpdate.CONTRAST | SyncUpdate.COLORTEMP); // skip uninitialized Volume/Mute for SFI/Superion System
 
-                IDataService Dp_vcp_vcp220_mode = this.ConfigManager.GetData(PluginNames.DDC.ToString(), "VCP220");
-                if (Dp_vcp_vcp220_mode != null && Dp_vcp_vcp220_mode.IsValid)
+                IDataService vcp220Mode = this.ConfigManager.GetData(PluginNames.DDC.ToString(), "VCP220");
+                if (vcp220Mode != null && vcp220Mode.IsValid)
                 {
                     // Follows mode changes that the monitor itself reports through VCP 220.
-                    Dp_vcp_vcp220_mode.PropertyChanged += VCPModeChangedEventHandler;
+                    vcp220Mode.PropertyChanged += VCPModeChangedEventHandler;
                 }
 
             }
@@ -871,13 +871,13 @@ namespace product
             // current values.
             if ((param != null) && (param is ColorTemp))
             {
-                ColorTemp th = (ColorTemp)param;
+                ColorTemp whitePoint = (ColorTemp)param;
                 if (_colortemp.Values != null)
                 {
                     IEnumerable<object> ColorPresetSeq = _colortemp.Values as IEnumerable<object>;
                     if (ColorPresetSeq != null)
                     {
-                        return IsWhitePointSupported(th, new List<object>(ColorPresetSeq));
+                        return IsWhitePointSupported(whitePoint, new List<object>(ColorPresetSeq));
                     }
                 }
             }

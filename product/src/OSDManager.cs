@@ -280,17 +280,17 @@ namespace product
                     if (sc.Panel == OSDPanelType.COLOR_PRESET_SYNC_MSG)
                     {
                         {
-                            IDataService vcpSharpness = _config.GetData(PluginNames.DDC.ToString(), "VCP18");
-                            if (vcpSharpness != null)
+                            IDataService vcpContrast = _config.GetData(PluginNames.DDC.ToString(), "VCP18");
+                            if (vcpContrast != null)
                             {
-                                vcpSharpness.BeginUpdate();
+                                vcpContrast.BeginUpdate();
                             }
                         }
                         {
-                            IDataService vcpCrispness = _config.GetData(PluginNames.DDC.ToString(), "VCP20");
-                            if (vcpCrispness != null)
+                            IDataService vcpColorTemp = _config.GetData(PluginNames.DDC.ToString(), "VCP20");
+                            if (vcpColorTemp != null)
                             {
-                                vcpCrispness.BeginUpdate();
+                                vcpColorTemp.BeginUpdate();
                             }
                         }
                     }
@@ -375,17 +375,17 @@ namespace product
                                 Thread.Sleep(200);
                                 vcp.BeginUpdate();
                                 {
-                                    IDataService vcpSharpness = _config.GetData(PluginNames.DDC.ToString(), "VCP18");
-                                    if (vcpSharpness != null)
+                                    IDataService vcpContrast = _config.GetData(PluginNames.DDC.ToString(), "VCP18");
+                                    if (vcpContrast != null)
                                     {
-                                        vcpSharpness.BeginUpdate();
+                                        vcpContrast.BeginUpdate();
                                     }
                                 }
                                 {
-                                    IDataService vcpCrispness = _config.GetData(PluginNames.DDC.ToString(), "VCP20");
-                                    if (vcpCrispness != null)
+                                    IDataService vcpColorTemp = _config.GetData(PluginNames.DDC.ToString(), "VCP20");
+                                    if (vcpColorTemp != null)
                                     {
-                                        vcpCrispness.BeginUpdate();
+                                        vcpColorTemp.BeginUpdate();
                                     }
                                 }
                             });
@@ -418,10 +418,10 @@ namespace product
             {
                 ScalarMode mode = ScalarMode.Unknown;
 
-                ScalarController _scalar = GetScalarController();
-                if (_scalar != null)
+                ScalarController scalar = GetScalarController();
+                if (scalar != null)
                 {
-                    mode = _scalar.GetMode();
+                    mode = scalar.GetMode();
                 }
 
                 return mode;
@@ -536,8 +536,8 @@ namespace product
         /// </summary>
         bool ProcessScalarButtons(OSDPanelType key, uint scancode, Int32 lparam)
         {
-            IDdc _ddcPlugin = (_config.GetPlugin(PluginNames.DDC.ToString()) as IDdc);
-            if (_ddcPlugin.Status != PluginStatus.Ready)
+            IDdc ddcPlugin = _config.GetPlugin(PluginNames.DDC.ToString()) as IDdc;
+            if (ddcPlugin.Status != PluginStatus.Ready)
             {
                 pdiLog.Warning("[OSD] Ignoring OSD request, because DDC plugin isn't ready. Scancode={0,8:X}, lParam={1}",
                                scancode, lparam);
@@ -758,11 +758,11 @@ namespace product
         {
             try
             {
-                ScalarController Controller = GetScalarController();
+                ScalarController controller = GetScalarController();
 
                 // Scan code 0xE8 carries the flag; the send is queued on the OSD thread with
                 // navigation so the order is kept.
-                Action passAudioAction = () => Controller.SendScanCode(0xE8,flag);
+                Action passAudioAction = () => controller.SendScanCode(0xE8,flag);
 
                 _osdThread.BeginInvoke(passAudioAction);
             }

@@ -56,8 +56,8 @@ namespace product
                 SetWindowSize(host, ref view);
                 m_floatOSD.Navigate("", view);
 
-                IDisplayManager displays = GetDisplayManager();
-                IDisplayInfo display = displays == null ? null : displays.GetControlDisplayInfo();
+                IDisplayManager displayManager = GetDisplayManager();
+                IDisplayInfo display = displayManager == null ? null : displayManager.GetControlDisplayInfo();
                 if (display != null)
                 {
                     host.window.Left = display.Position.x + display.Resolution.width - host.window.Width - FloatOSDMargin;

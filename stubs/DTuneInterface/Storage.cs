@@ -178,12 +178,12 @@ namespace DTuneInterface
             }
             try
             {
-                TypeConverter keys = TypeDescriptor.GetConverter(typeof(TKey));
-                TypeConverter items = TypeDescriptor.GetConverter(typeof(TValue));
+                TypeConverter keyConverter = TypeDescriptor.GetConverter(typeof(TKey));
+                TypeConverter valueConverter = TypeDescriptor.GetConverter(typeof(TValue));
                 foreach (XElement item in collection.Elements("item"))
                 {
-                    values[(TKey)keys.ConvertFromInvariantString((string)item.Attribute("key"))] =
-                        (TValue)items.ConvertFromInvariantString((string)item.Attribute("value"));
+                    values[(TKey)keyConverter.ConvertFromInvariantString((string)item.Attribute("key"))] =
+                        (TValue)valueConverter.ConvertFromInvariantString((string)item.Attribute("value"));
                 }
                 return true;
             }

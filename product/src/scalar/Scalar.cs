@@ -268,7 +268,7 @@ namespace product.scalar
             }
         }
 
-        public void DeAttachToVolumeDataService(IConfigurationManager config)
+        public void DetachFromVolumeDataService(IConfigurationManager config)
         {
             if (_DataSrvcVolume == null)
             {

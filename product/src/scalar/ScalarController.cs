@@ -244,7 +244,7 @@ namespace product.scalar
                 if (isSuperionSystem())
                 {
                     //Before swicthing input / volume, need to backup current mute changes if there any
-                    _scalar.DeAttachToVolumeDataService(_config);
+                    _scalar.DetachFromVolumeDataService(_config);
                     var cmd = _config.GetCommand(PluginNames.DMM.ToString(), "OnSuperionInputSwitched");
                     if (cmd != null)
                     {
@@ -510,9 +510,9 @@ namespace product.scalar
                         }
                     }
                 }
-                catch (Exception the)
+                catch (Exception ex)
                 {
-                    pdiLog.Add(the);
+                    pdiLog.Add(ex);
                 }
             }
       
