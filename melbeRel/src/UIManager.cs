@@ -314,16 +314,13 @@ namespace melbeRel
                     content = pdiShell.LoacateView("UI.Index") as Page;
                 }
 
-                Page window_content = content;
-                object view = window_content;
-
                 // Build the main window
-                m_MainUIPresenter.Build(view);
+                m_MainUIPresenter.Build(content);
 
                 INavigation nav = GetMainUI();
                 // Size comes from the page before navigation; a page with no explicit Width or
                 // Height gets 300.
-                SetWindowSize(nav, ref window_content);
+                SetWindowSize(nav, ref content);
 
                 nav.window.Title = ConfigManager.GetLocalString("ProductName");
                 try
@@ -348,7 +345,7 @@ namespace melbeRel
                 nav.Closed += MainUIClosed;
 
                 // window size/position can not be reset when not windows loaded
-                LoadMainUI(window_content);
+                LoadMainUI(content);
             }
             catch (Exception ex)
             {
@@ -367,7 +364,7 @@ namespace melbeRel
             bool? r = null;
             try
             {
-                IPdiPresenter iPresenter = new pdiPresenter(ConfigManager, CreateHostWindow()); ;
+                IPdiPresenter iPresenter = new pdiPresenter(ConfigManager, CreateHostWindow());
                 INavigation iHost = iPresenter.Host as INavigation;
                 Page page = iPresenter.Build(MsgPage) as Page;
                 iHost.window.Title = caption;

@@ -147,7 +147,7 @@ namespace product
                             //
                             // sync WMI -> DDC at start
                             //
-                            _wmiBrightness = (IDataService)m_iConfigMgr.GetData(PluginNames.DTune_WMI_Brightness.ToString(), "VCP16");
+                            _wmiBrightness = m_iConfigMgr.GetData(PluginNames.DTune_WMI_Brightness.ToString(), "VCP16");
                             if (_wmiBrightness != null)
                             {
                                 _wmiBrightness.PropertyChanged += new PropertyChangedEventHandler(wmiBrightnessChanged);
@@ -157,7 +157,7 @@ namespace product
                             // DDC-to-WMI copy is made, so sync only runs from WMI to DDC.
                             bool isSuperionSystem = RALRALOR_SYSINFO.IsSuperionSystem(m_iConfigMgr);
 
-                            _ddcBrightness = (IDataService)m_iConfigMgr.GetData(PluginNames.DDC.ToString(), "VCP16");
+                            _ddcBrightness = m_iConfigMgr.GetData(PluginNames.DDC.ToString(), "VCP16");
                             if (_ddcBrightness != null  && !(isSuperionSystem))
                             {
                                 _ddcBrightness.PropertyChanged += new PropertyChangedEventHandler(ddcBrightnessChanged);

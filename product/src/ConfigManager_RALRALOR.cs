@@ -66,7 +66,7 @@ namespace product
 
         private void InitializeCriticalComponents()
         {
-            IConfigurationManager manager = (IConfigurationManager)this;
+            IConfigurationManager manager = this;
 
             // Share Window Handle among all processes
             IntPtr ptrAppHwnd = (IntPtr)m_iApp.QueryAppInfo(AppInfo.MainWindowHandle);
@@ -181,7 +181,7 @@ namespace product
 
         private void InitializePlugins(bool ShowSysTray)
         {
-            IConfigurationManager manager = (IConfigurationManager)this;
+            IConfigurationManager manager = this;
 
             // Create the SysTrayIcon
             if (ShowSysTray)
@@ -272,8 +272,7 @@ namespace product
         {
             if (_contextmenu != null)
             {                
-                IPlugin tmInstance = this.GetPlugin(PluginNames.Preferences.ToString());
-                PlugInBase prefs = tmInstance as PlugInBase;
+                PlugInBase prefs = this.GetPlugin(PluginNames.Preferences.ToString()) as PlugInBase;
                 bool isActivated = _contextmenu.AttachToPreferenceData(prefs);
                 pdiLog.Info("Context menu is activated. Result={0}", isActivated);
             }

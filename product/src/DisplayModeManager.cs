@@ -394,7 +394,7 @@ namespace product
         {
             // Returns null when no listed provider has valid data. Providers are tried in array
             // order, and the first valid one wins.
-            IDataService ret = null;;
+            IDataService ret = null;
             foreach (PluginNames plugin in plugins)
             {
                 IDataService datasource = this.ConfigManager.GetData(plugin.ToString(), dataname);
@@ -592,15 +592,14 @@ namespace product
                     // redicate to max system volume to implement mute
                     if (superion_mute_src != null)
                     {
-                        var volumeMute = _mute;
-                        if (volumeMute != null)
+                        if (_mute != null)
                         {
                             // force superion-instance use original mute value
                             _mute.Converter = (_d) =>
                             {
                                 return _d;
                             };
-                            volumeMute.DataService = superion_mute_src;
+                            _mute.DataService = superion_mute_src;
                         }
 
                         // force AllowUnMute

@@ -220,8 +220,7 @@ namespace product
                     uiMgr.ShowFloatOSD("FloatOSDPanel.xaml", sc.Panel);
 
                     // Handle the brightness & contrast OSD
-                    IDataService brightness = null;
-                    brightness = _config.GetData("DisplayModeManager", "brightness");
+                    IDataService brightness = _config.GetData("DisplayModeManager", "brightness");
                     if (brightness != null)
                     {
                         // The pdiPercentage comes wrapped, as in ParseScanCodeSilently.
@@ -311,8 +310,7 @@ namespace product
                     Execute.OnUI(() =>
                     {
                         // Handle the brightness & contrast OSD
-                        IDataService brightness = null;
-                        brightness = _config.GetData("DisplayModeManager", "brightness");
+                        IDataService brightness = _config.GetData("DisplayModeManager", "brightness");
                         if (brightness != null)
                         {
                             uint keyCode = sc.KeyCode & 0xFFFF;

@@ -33,7 +33,7 @@ namespace product
             }
             set
             {
-                base.Value = (value is ColorTemp) ? (object)(int)(ColorTemp)value : value;
+                base.Value = (value is ColorTemp) ? (int)(ColorTemp)value : value;
             }
         }
 

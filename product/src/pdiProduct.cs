@@ -18,8 +18,7 @@ namespace product
         /// <returns>IConfigurationManager</returns>
         public static IConfigurationManager Build(IPdiApp iApp)
         {
-			IConfigurationManager config = new ConfigManager_RALRALOR(iApp);
-			return config;
+			return new ConfigManager_RALRALOR(iApp);
 		}
 
 		public static Products Product

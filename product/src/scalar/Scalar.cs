@@ -98,8 +98,7 @@ namespace product.scalar
         {
             try
             {
-                var result = _ddcplugin.IsCapSupported(_DispID, cmd);
-                return result;
+                return _ddcplugin.IsCapSupported(_DispID, cmd);
             }
             catch
             {

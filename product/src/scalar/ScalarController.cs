@@ -43,7 +43,7 @@ namespace product.scalar
             _config = config;
             _scalar = new Scalar(config, dispInfo.DispID);   
             _info = new ScalarInfo(_scalar);
-            this._iDispMgr = _config.GetPlugin(PluginNames.Display.ToString()) as IDisplayManager;
+            _iDispMgr = _config.GetPlugin(PluginNames.Display.ToString()) as IDisplayManager;
             _dispInfo = dispInfo;
             //scalar mgr here
             _scalarModeManager = new ScalarModeManager(this, unchecked((int)dispInfo.DispID), (_info.Platform == ScalarPlatform.Nisene));
@@ -55,8 +55,6 @@ namespace product.scalar
             pdiLog.Info(@"ScalarController initialized. Scalar={0}, DispID={1}, Firmware={2}.{3}, Brightness100={4}, Win8={5}",
                 _info.Platform, dispInfo.DispID, _info.FirmwareMajor, _info.FirmwareMinor, _info.IsBrightness101Steps, Environment.OSVersion.IsWindowsEightOrLater());
 
-            // This local hides the field of the same name; both come from the same plugin lookup.
-            IDisplayManager _iDispMgr = config.GetPlugin(PluginNames.Display.ToString()) as IDisplayManager;            
             //Subscribe to the monitor attached/detached event so we can adjust monitor's setting. 
             if (_iDispMgr != null)
             {
