@@ -24,7 +24,7 @@ namespace product
     public class DisplayModeManager : PlugInBase
     {
         /// <summary>
-        /// Specifies the VESA code for DDC Language attribute of Input.
+        /// Specifies the VESA code (0x62) for the monitor's audio volume attribute.
         /// </summary>
         private const int Vcp98 = 98;
         /// <summary>
@@ -711,7 +711,7 @@ namespace product
                     int min = 0, max = 0;
                     // Reads the current value of VCP 0x60 and maps it to the scalar mode. The mode
                     // stays Unknown if the read fails or there is no DDC.
-                    if (_ddc.GetDdcRange(this.ControlDisplayID, 0x60, ref min, ref max, ref vcp))
+                    if (_ddc.GetDdcRange(this.ControlDisplayID, ScalarConsts.kVCPx60_InputSource, ref min, ref max, ref vcp))
                     {
                         mode = vcp.ToScalarMode();
                     }

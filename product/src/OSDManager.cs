@@ -758,9 +758,9 @@ namespace product
             {
                 ScalarController controller = GetScalarController();
 
-                // Scan code 0xE8 carries the flag; the send is queued on the OSD thread with
+                // VCP 0xE8 carries the flag; the send is queued on the OSD thread with
                 // navigation so the order is kept.
-                Action passAudioAction = () => controller.SendScanCode(0xE8,flag);
+                Action passAudioAction = () => controller.SendScanCode(ScalarConsts.kVCPxE8_VESPOLI_AUDIO_PASS_THROUGH,flag);
 
                 _osdThread.BeginInvoke(passAudioAction);
             }
